@@ -1,0 +1,9 @@
+/*
+ * Declares an empty class in the taxtest namespace; it has no members.
+ */
+namespace taxtest
+{
+    class Placeholder
+    {
+    }
+}
