@@ -68,9 +68,7 @@ namespace MNet.SLOTaxService
         {
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection certificates = store.Certificates;
-            store.Close();
-            return certificates;
+            return store.Certificates;
         }
     }
 
