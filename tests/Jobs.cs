@@ -208,7 +208,8 @@ namespace Tests
         {
             Run("002", "cert cert.p12 test 12345678 87654321");
             Assert.Contains("Napaka pri branju xml datoteke", Run("002", "rac X2"));
-            Assert.Contains("Napaka iz fursa: [S002] Manjka podatek ElectronicDeviceID", Run("002", "rac F1"));
+            Run("002", "rac F1");
+            Assert.Equal(new[] { "9", "Napaka racun: [S002] Manjka podatek ElectronicDeviceID" }, new[] { Row("F1")[5], Row("F1")[7] });
         }
     }
 }

@@ -592,8 +592,7 @@ namespace taxtest
 
             if (!VKR)
             {
-                rv = ts.CalculateProtectiveMark(xmlDatoteka);
-                ZOI = rv.ProtectedID;
+                ZOI = ts.CalculateProtectiveMark(xmlDatoteka).ProtectedID;
                 if (!qr.BarCodeValue.Equals(""))
                 {
                     barkoda = qr.BarCodeValue;
