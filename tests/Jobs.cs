@@ -65,7 +65,7 @@ namespace Tests
             {
                 WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
             };
-            info.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + 8802;
+            info.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:8802";
             info.EnvironmentVariables["FURS_URL"] = "http://127.0.0.1:8802/";
             Process process = Process.Start(info);
             process.StandardInput.Write("xxxxxxxx");
@@ -124,7 +124,8 @@ namespace Tests
         public void V1Premise()
         {
             Run("001", "pp P1");
-            Assert.Equal(new[] { "1", "OK" }, new[] { Row("P1")[5], Row("P1")[7] });
+            string[] row = Row("P1");
+            Assert.Equal(new[] { "1", "OK" }, new[] { row[5], row[7] });
         }
 
         [Fact]
@@ -182,7 +183,8 @@ namespace Tests
         {
             Run("002", "cert cert.p12 test 12345678 87654321");
             Run("002", "pp P1");
-            Assert.Equal(new[] { "1", "" }, new[] { Row("P1")[5], Row("P1")[7] });
+            string[] row = Row("P1");
+            Assert.Equal(new[] { "1", "" }, new[] { row[5], row[7] });
         }
 
         [Theory]
@@ -209,7 +211,8 @@ namespace Tests
             Run("002", "cert cert.p12 test 12345678 87654321");
             Assert.Contains("Napaka pri branju xml datoteke", Run("002", "rac X2"));
             Run("002", "rac F1");
-            Assert.Equal(new[] { "9", "Napaka racun: [S002] Manjka podatek ElectronicDeviceID" }, new[] { Row("F1")[5], Row("F1")[7] });
+            string[] row = Row("F1");
+            Assert.Equal(new[] { "9", "Napaka racun: [S002] Manjka podatek ElectronicDeviceID" }, new[] { row[5], row[7] });
         }
     }
 }

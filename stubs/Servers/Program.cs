@@ -99,6 +99,7 @@ namespace Servers
             string[] required = kind == "invoice"
                 ? new[] { "TaxNumber", "IssueDateTime", "InvoiceNumber", "BusinessPremiseID", "ElectronicDeviceID", "InvoiceAmount", "ProtectedID" }
                 : new[] { "TaxNumber", "BusinessPremiseID" };
+            Dictionary<string, string> fields = new Dictionary<string, string>();
             foreach (string name in required)
             {
                 XmlNode node = document.GetElementsByTagName(name, "http://www.fu.gov.si/")[0];
@@ -106,12 +107,13 @@ namespace Servers
                 {
                     return "[S002] Manjka podatek " + name;
                 }
+                fields[name] = node.InnerText.Trim();
             }
-            if (!Regex.IsMatch(document.GetElementsByTagName("TaxNumber", "http://www.fu.gov.si/")[0].InnerText.Trim(), "^[0-9]{8}$"))
+            if (!Regex.IsMatch(fields["TaxNumber"], "^[0-9]{8}$"))
             {
                 return "[S004] Davcna stevilka ni veljavna";
             }
-            if (kind == "invoice" && !Regex.IsMatch(document.GetElementsByTagName("ProtectedID", "http://www.fu.gov.si/")[0].InnerText.Trim(), "^[0-9a-fA-F]{32}$"))
+            if (kind == "invoice" && !Regex.IsMatch(fields["ProtectedID"], "^[0-9a-fA-F]{32}$"))
             {
                 return "[S005] ZOI ni veljaven";
             }
