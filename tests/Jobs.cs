@@ -129,10 +129,11 @@ namespace Tests
         }
 
         [Fact]
-        public void V1TestStopsWithoutEnvironment()
+        public void V1Test()
         {
-            Run("001", "test");
-            Assert.Equal("Napaka pri parametrih. Vrsta komunikacije mora biti test ali pa produkcija!", Log());
+            Run("001", "test R1");
+            string[] row = Row("R1");
+            Assert.Equal(new[] { "1", "OK" }, new[] { row[5], row[7] });
         }
 
         [Theory]
@@ -187,8 +188,16 @@ namespace Tests
             Assert.Equal(new[] { "1", "" }, new[] { row[5], row[7] });
         }
 
+        [Fact]
+        public void V2Test()
+        {
+            Run("002", "cert cert.p12 test 12345678 87654321");
+            Run("002", "test R1");
+            Assert.Equal("1", Row("R1")[5]);
+        }
+
         [Theory]
-        [InlineData("test", "Napaka pri izdajatelju")]
+        [InlineData("cert cert.p12 test \"\" 87654321", "Manjka davcna stevilka izdajatelja ali programerja")]
         [InlineData("rac F9", "Napaka pri izdajatelju")]
         [InlineData("xyz", "Napaka pri prvem parametru (vrsta ukaza).")]
         [InlineData("qr", "Napaka pri drugem parametru (oznaka racuna).")]

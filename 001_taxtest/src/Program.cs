@@ -1,6 +1,6 @@
 /*
  * Runs one fiscal request per invocation: args[0] picks an echo test, an invoice or a
- * business-premise record, and for the latter two args[1] selects a row of POD_DB.dbf holding the
+ * business-premise record, and for each of them args[1] selects a row of POD_DB.dbf holding the
  * tax number, certificate serial, input XML path, image path and output settings. The certificate
  * and connection mode from that row build a TaxService, which sends the loaded XML document. The
  * outcome, and for invoices the unique invoice ID, protective mark, barcode value and barcode
@@ -61,7 +61,7 @@ namespace taxtest
             DateTime t0 = DateTime.Now;
             DateTime t1 = DateTime.Now;
             TimeSpan time;
-            // These stay null for the echo command, which reads no row.
+            // These stay null until the row is read.
             DbfRecord dbfRecord = null;
             DbfFile dbfFile = null;
 
@@ -110,7 +110,7 @@ namespace taxtest
                 return;
             }
 
-            if (vrstaUkaza == TYPE_PoslovniProstor || vrstaUkaza == TYPE_Racun)             // 3 če gre bodisi za račun ali pa za poslovni prostor, najdemo pravi račun v datoteki račun
+            if (vrstaUkaza == TYPE_PoslovniProstor || vrstaUkaza == TYPE_Racun || vrstaUkaza == TYPE_Test)             // 3 če gre bodisi za račun ali pa za poslovni prostor, najdemo pravi račun v datoteki račun
             {
 
                 // With only one argument, args[1] throws IndexOutOfRangeException, which is
@@ -182,6 +182,7 @@ namespace taxtest
             {
                 writeToResponsFile("DavBlag.log", "Napaka pri parametrih. Vrsta komunikacije mora biti test ali pa produkcija!");
                 Console.WriteLine("Napaka pri parametrih. Vrsta komunikacije mora biti test ali produkcija!");
+                dbfFile.Close();
                 return;
             }
 
@@ -422,6 +423,7 @@ namespace taxtest
             System.Data.Odbc.OdbcDataAdapter da = new System.Data.Odbc.OdbcDataAdapter(SQLCommand, con);
             System.Data.DataSet ds = new System.Data.DataSet();
             da.Fill(ds);
+            con.Close();
         }
 
 

@@ -206,7 +206,7 @@ namespace taxtest
 
                 if (lastType != TYPE_CertUpload)
                 {
-                    if (test_prod == 0 && lastType != TYPE_Test && lastType != TYPE_CertUpload)
+                    if (test_prod == 0 && lastType != TYPE_CertUpload)
                     {
                         Console.WriteLine("Vrsta ukaza mora biti Test ali Produkcija, trenutno je NIČ");
                         watiForUserKey();
@@ -546,7 +546,7 @@ namespace taxtest
                     itt++;
                 }
 
-                return success;
+                return success == WEB_SUCCESS ? OK : ERROR;
             }
             catch(Exception e)
             {
@@ -675,6 +675,7 @@ namespace taxtest
 
             DataSet ds = new DataSet();
             odbcda.Fill(ds);
+            objDBFConn.Close();
         }
         //-------------------------------------------------------------------------------------
 
@@ -951,7 +952,7 @@ namespace taxtest
                 return ERROR;
             }
 
-            if (lastType == TYPE_PoslovniProstor || lastType == TYPE_Racun || lastType == TYPE_QR)
+            if (lastType == TYPE_PoslovniProstor || lastType == TYPE_Racun || lastType == TYPE_QR || lastType == TYPE_Test)
             {
                 try
                 {
@@ -986,7 +987,7 @@ namespace taxtest
                             vatNumber = oneRecord[1].Trim();
                             cerSerialNumber = oneRecord[2].Trim();
                             xmlFilePath = oneRecord[3].Trim();
-                            if (oneRecord[4].Equals(""))
+                            if (oneRecord[4].Trim().Equals(""))
                             {
                                 VKR = true;
                             }
@@ -996,7 +997,7 @@ namespace taxtest
                                 qrImagePath = oneRecord[4].Trim();
                             }
 
-                            if (oneRecord[11].Equals(""))
+                            if (oneRecord[11].Trim().Equals(""))
                             {
                                 numOfLines = 2;
                             }
@@ -1004,7 +1005,7 @@ namespace taxtest
                             {
                                 numOfLines = Convert.ToInt32(oneRecord[11].Trim());
                             }
-                            if (oneRecord[16].Equals(""))
+                            if (oneRecord[16].Trim().Equals(""))
                             {                                
                                 qrSize = 200;
                             }

@@ -129,7 +129,7 @@ namespace Servers
             if (query["action"] == "new" && (data["p2"] ?? "") != "" && (data["p3"] ?? "") != "")
             {
                 issuers[data["p2"]] = data["p3"];
-                status = 0;
+                status = 5;
             }
             else if (query["action"] == "rac" && issuers.ContainsKey(data["p2"] ?? ""))
             {
@@ -137,7 +137,8 @@ namespace Servers
             }
             else
             {
-                status = 1;
+                // The upload answers its error 0, an invoice's unknown issuer 1.
+                status = query["action"] == "new" ? 0 : 1;
                 error = query["action"] == "new" ? "Manjka davcna stevilka izdajatelja ali programerja" : "Izdajatelj " + data["p2"] + " ni registriran";
             }
             string json = "{\"status\":" + status + ",\"error\":\"" + error + "\",\"eor\":\"\"}";
