@@ -1033,12 +1033,6 @@ namespace taxtest
                     return ERROR;
                 }
             }
-            if (lastType == TYPE_Test)
-            {
-                lastResponseID = DBF_NO_ERROR;
-                lastErrorDescription = "";
-                return OK;
-            }
 
             if (lastType == TYPE_CertUpload)
             {

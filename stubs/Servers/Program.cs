@@ -135,11 +135,15 @@ namespace Servers
             {
                 status = 5;
             }
+            else if (query["action"] == "new")
+            {
+                status = 0;
+                error = "Manjka davcna stevilka izdajatelja ali programerja";
+            }
             else
             {
-                // The upload answers its error 0, an invoice's unknown issuer 1.
-                status = query["action"] == "new" ? 0 : 1;
-                error = query["action"] == "new" ? "Manjka davcna stevilka izdajatelja ali programerja" : "Izdajatelj " + data["p2"] + " ni registriran";
+                status = 1;
+                error = "Izdajatelj " + data["p2"] + " ni registriran";
             }
             string json = "{\"status\":" + status + ",\"error\":\"" + error + "\",\"eor\":\"\"}";
             return "\"" + json.Replace("\"", "\\\"") + "\"";
