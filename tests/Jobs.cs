@@ -12,10 +12,20 @@ namespace Tests
 {
     // Runs the real taxtest.exe of each version under Mono in a copy of example/, with the
     // stand-in FURS and EOR service on loopback and the test certificate in the store.
-    public class Jobs
+    public class Jobs : IClassFixture<Jobs.Server>
     {
         static readonly string Root = FindRoot();
-        static readonly Process Server = StartServer();
+
+        // Stops the server once all tests have run, so the next run starts its own.
+        public class Server : IDisposable
+        {
+            readonly Process process = StartServer();
+
+            public void Dispose()
+            {
+                process.Kill();
+            }
+        }
 
         static string FindRoot()
         {
@@ -43,7 +53,6 @@ namespace Tests
                     System.Threading.Thread.Sleep(100);
                 }
             }
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => server.Kill();
             return server;
         }
 
