@@ -67,14 +67,14 @@ namespace taxtest
 
             //parametri
             string vrstaUkaza = "";
-            string oznakaRacunalnika = "";
+            string oznakaRacuna = "";
             string davcnaStevilka = "";
             string stevilkaCertifikata = "";
             string inputXML = "";
-            string outputXML = "";
+            string qrImagePath = "";
             // Defaults used when no row matches; a matching row overwrites them from columns 11,
             // 16 and 17. With the default slConnection of 0 the run stops at the connection check.
-            int numOfCharEOR = 4;
+            int numOfLines = 4;
             int qrWidthHeight = 100;
             int slConnection = 0;
 
@@ -117,7 +117,7 @@ namespace taxtest
                 // reported here as a missing second parameter.
                 try
                 {
-                    oznakaRacunalnika = args[1];
+                    oznakaRacuna = args[1];
                 }
                 catch (Exception)
                 {
@@ -146,16 +146,16 @@ namespace taxtest
                             break;
                         }
 
-                        if (dbfRecord[0].Trim() == oznakaRacunalnika)
+                        if (dbfRecord[0].Trim() == oznakaRacuna)
                         {
                             davcnaStevilka = dbfRecord[1].Trim();
                             stevilkaCertifikata = dbfRecord[2].Trim();
                             inputXML = dbfRecord[3].Trim();
-                            outputXML = dbfRecord[4].Trim();
+                            qrImagePath = dbfRecord[4].Trim();
                             // An empty or non-numeric value in column 11, 16 or 17 makes
                             // Convert.ToInt32 throw, which the catch below logs before ending the
                             // run.
-                            numOfCharEOR = Convert.ToInt32(dbfRecord[11].Trim());
+                            numOfLines = Convert.ToInt32(dbfRecord[11].Trim());
                             qrWidthHeight = Convert.ToInt32(dbfRecord[16].Trim());
                             slConnection = Convert.ToInt32(dbfRecord[17].Trim());
                             break;
@@ -299,15 +299,15 @@ namespace taxtest
                     returnValue = taxService.CalculateProtectiveMark(xmlDoc);
                     ZOI = returnValue.ProtectedID;
                     barkoda = barCodes.BarCodeValue;
-                    // saveToDBF later copies the first numOfCharEOR entries of these lines into
+                    // saveToDBF later copies the first numOfLines entries of these lines into
                     // columns 12 onward.
-                    qrLines = barCodes.GetBarCode128Lines(numOfCharEOR);
+                    qrLines = barCodes.GetBarCode128Lines(numOfLines);
 
                     ImageFormat format = ImageFormat.Png;
-                    // outputXML is the path the image is saved to, and its extension picks the
+                    // qrImagePath is the path the image is saved to, and its extension picks the
                     // format; matching is case-sensitive, so "qr.JPG" or an unlisted extension
                     // keeps PNG.
-                    switch (System.IO.Path.GetExtension(outputXML))          // created qr extension
+                    switch (System.IO.Path.GetExtension(qrImagePath))          // created qr extension
                     {
                         case ".png": format = ImageFormat.Png; break;
                         case ".jpeg": format = ImageFormat.Jpeg; break;
@@ -318,7 +318,7 @@ namespace taxtest
                     }
                     // The size argument is qrWidthHeight from column 16, default 100.
                     Image qr = barCodes.DrawQRCode(qrWidthHeight, format);
-                    qr.Save(outputXML);
+                    qr.Save(qrImagePath);
 
                 }
                 else
@@ -327,11 +327,11 @@ namespace taxtest
                     // set; the image is still drawn and saved before the failure is recorded.
                     ZOI = returnValue.ProtectedID;
                     barkoda = barCodes.BarCodeValue;
-                    qrLines = barCodes.GetBarCode128Lines(numOfCharEOR);
+                    qrLines = barCodes.GetBarCode128Lines(numOfLines);
 
 
                     ImageFormat format = ImageFormat.Png;
-                    switch (System.IO.Path.GetExtension(outputXML))          // created qr extension
+                    switch (System.IO.Path.GetExtension(qrImagePath))          // created qr extension
                     {
                         case ".png": format = ImageFormat.Png; break;
                         case ".jpeg": format = ImageFormat.Jpeg; break;
@@ -341,7 +341,7 @@ namespace taxtest
 
                     }
                     Image qr = barCodes.DrawQRCode(qrWidthHeight, format);
-                    qr.Save(outputXML);
+                    qr.Save(qrImagePath);
 
                     errorCode = "9";
                     // Same four-character cut as in the echo branch.
@@ -382,7 +382,7 @@ namespace taxtest
             // Writes the outcome into the row matched earlier and closes the table.
             try
             {
-                saveToDBF(dbfFile, dbfRecord, errorCode, status, success, EOR, ZOI, barkoda, qrLines, numOfCharEOR);
+                saveToDBF(dbfFile, dbfRecord, errorCode, status, success, EOR, ZOI, barkoda, qrLines, numOfLines);
             }
             catch (Exception ex)
             {
