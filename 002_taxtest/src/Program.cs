@@ -157,7 +157,7 @@ namespace taxtest
                 else
                     Console.WriteLine("Ni fursovih certifikatov");
 
-                watiForUserKey();
+                waitForUserKey();
             }
             else
             {
@@ -170,7 +170,7 @@ namespace taxtest
                 if (i == Program.ERROR)
                 {
                     Console.WriteLine(lastErrorDescription);
-                    watiForUserKey();
+                    waitForUserKey();
                     return;
                 }
 
@@ -181,15 +181,15 @@ namespace taxtest
                     {
                         case WEB_NO_PROGRAMER:
                             Console.WriteLine("Napaka pri programerju");
-                            watiForUserKey();
+                            waitForUserKey();
                             return;
                         case WEB_NO_CUSTOMER:
                             Console.WriteLine("Napaka pri izdajatelju");
-                            watiForUserKey();
+                            waitForUserKey();
                             return;
                         case WEB_NO_PERMISSION:
                             Console.WriteLine("Napaka pri davčni programerja");
-                            watiForUserKey();
+                            waitForUserKey();
                             return;
                         case WEB_NO_CERT:
                             Console.WriteLine("Napaka pri potrjevanju računa!!! Račun ne bo potrjen pravilno!!! ");
@@ -209,7 +209,7 @@ namespace taxtest
                     if (test_prod == 0 && lastType != TYPE_CertUpload)
                     {
                         Console.WriteLine("Vrsta ukaza mora biti Test ali Produkcija, trenutno je NIČ");
-                        watiForUserKey();
+                        waitForUserKey();
                         return;
                     }
 
@@ -217,7 +217,7 @@ namespace taxtest
                     if (i == Program.ERROR)
                     {
                         Console.WriteLine(lastErrorDescription);
-                        watiForUserKey();
+                        waitForUserKey();
                         return;
                     }
                     createTaxSettings(ref settings, ref certificate, ref ts);
@@ -226,7 +226,7 @@ namespace taxtest
                     if (i == Program.ERROR)
                     {
                         Console.WriteLine(lastErrorDescription);
-                        watiForUserKey();
+                        waitForUserKey();
                         return;
                     }
                 }
@@ -237,7 +237,7 @@ namespace taxtest
                     if (i == Program.ERROR)
                     {
                         Console.WriteLine(lastErrorDescription);
-                        watiForUserKey();
+                        waitForUserKey();
                     }
                 }
                 else if (lastType.Equals(TYPE_Racun))
@@ -246,7 +246,7 @@ namespace taxtest
                     if (i == Program.ERROR)
                     {
                         Console.WriteLine("Error descrition: " + lastErrorDescription);
-                        watiForUserKey();
+                        waitForUserKey();
                     }
                 }
                 else if (lastType.Equals(TYPE_PoslovniProstor))
@@ -256,7 +256,7 @@ namespace taxtest
                     if (i == Program.ERROR)
                     {
                         Console.WriteLine(lastErrorDescription);
-                        watiForUserKey();
+                        waitForUserKey();
                     }
                 }
                 else if (lastType.Equals(TYPE_CertUpload))
@@ -266,7 +266,7 @@ namespace taxtest
                     if (i == Program.ERROR)
                     {
                         Console.WriteLine(lastErrorDescription);
-                        watiForUserKey();
+                        waitForUserKey();
                     }
                 }
                 else if (lastType.Equals(TYPE_QR))
@@ -275,7 +275,7 @@ namespace taxtest
                     if (i == Program.ERROR)
                     {
                         Console.WriteLine("Error descrition: " + lastErrorDescription);
-                        watiForUserKey();
+                        waitForUserKey();
                     }
                 }
                 else
@@ -294,7 +294,7 @@ namespace taxtest
                     {
                         writeToResponsFile("DavBlag.log", "Napaka pri shranjevanju podatkov v bazo");
                         Console.WriteLine("Napaka pri shranjevanju podatkov v bazo: " + e.Message.ToString());
-                        watiForUserKey();
+                        waitForUserKey();
                         return;
                     }
                        
@@ -481,7 +481,7 @@ namespace taxtest
             {
                 lastResponseID = DBF_ERROR;
                 lastErrorDescription = "Napaka racun: " + rv.ErrorMessage;
-                watiForUserKey();
+                waitForUserKey();
                 return ERROR;
             }
         }
@@ -573,7 +573,7 @@ namespace taxtest
             {
                 lastResponseID = DBF_ERROR;
                 lastErrorDescription = "Napaka racun: " + rv.ErrorMessage;
-                watiForUserKey();
+                waitForUserKey();
                 return ERROR;
             }
         }
@@ -587,7 +587,7 @@ namespace taxtest
             if (rv.Success == false)
             {
                 Console.WriteLine("Napaka iz fursa: " + rv.ErrorMessage);
-                watiForUserKey();
+                waitForUserKey();
             }
 
             if (!VKR)
@@ -1066,7 +1066,7 @@ namespace taxtest
         }
       
         //koncaj program, ko uporabnik pritisne vnos
-        public static void watiForUserKey()
+        public static void waitForUserKey()
         {
             Console.WriteLine("------------------------------------");
             Console.WriteLine("Pritisni preslednico za nadaljevanje");
