@@ -166,7 +166,7 @@ namespace taxtest
                 catch (Exception ex)
                 {
                     writeToResponsFile("DavBlag.log", "Napaka pri branju datoteke za odziv!");
-                    Console.WriteLine("Napaka pri branju datoteke za odziv!" + ex.Message.ToString());
+                    Console.WriteLine("Napaka pri branju datoteke za odziv!" + ex.Message);
                     return;
                 }
 
@@ -209,9 +209,9 @@ namespace taxtest
                     // message, with no invoice data and no barcode lines, before the run ends.
                     errorCode = "9";
                     status = ERROR_NO_CERT;
-                    success = "Napaka pri iskanju certifikata" + ex.Message.ToString();
-                    writeToResponsFile("DavBlag.log", "Napaka pri iskanju certifikata: " + ex.Message.ToString());
-                    Console.WriteLine("Napaka pri iskanju certifikata: " + ex.Message.ToString());
+                    success = "Napaka pri iskanju certifikata" + ex.Message;
+                    writeToResponsFile("DavBlag.log", "Napaka pri iskanju certifikata: " + ex.Message);
+                    Console.WriteLine("Napaka pri iskanju certifikata: " + ex.Message);
                     saveToDBF(dbfFile, dbfRecord, errorCode, status, success, "", "", "", null, 0);
                     Console.ReadKey();
                     return;
@@ -247,11 +247,11 @@ namespace taxtest
             catch (Exception ex)
             {
                 errorCode = "9";
-                success = "Napaka pri branju xml datoteke:" + ex.Message.ToString();
+                success = "Napaka pri branju xml datoteke:" + ex.Message;
                 status = ERROR_NO_XML;
 
-                writeToResponsFile("DavBlag.log", "Napaka pri branju xml datoteke:" + ex.Message.ToString());
-                Console.WriteLine("Napaka pri branju xml datoteke: " + ex.Message.ToString());
+                writeToResponsFile("DavBlag.log", "Napaka pri branju xml datoteke:" + ex.Message);
+                Console.WriteLine("Napaka pri branju xml datoteke: " + ex.Message);
                 saveToDBF(dbfFile, dbfRecord, errorCode, status, success, "", "", "", null, 0);
                 Console.ReadKey();
                 return;
@@ -387,7 +387,7 @@ namespace taxtest
             catch (Exception ex)
             {
                 writeToResponsFile("DavBlag.log", "Napaka pri shranjevanju podatkov v bazo");
-                Console.WriteLine("Napaka pri shranjevanju podatkov v bazo: " + ex.Message.ToString());
+                Console.WriteLine("Napaka pri shranjevanju podatkov v bazo: " + ex.Message);
                 Console.ReadKey();
                 return;
             }
@@ -433,7 +433,7 @@ namespace taxtest
 
         public static void saveToDBF(DbfFile dbfFile, DbfRecord dbfRecord, string responseID, string responseCode, string responseDesc, string EOR, string ZOI, string barkoda, string[] qrLines, int numOfLines)
         {
-            dbfRecord[5] = responseID.ToString();
+            dbfRecord[5] = responseID;
             dbfRecord[6] = responseCode;
             dbfRecord[7] = responseDesc;
             dbfRecord[8] = EOR;

@@ -152,7 +152,7 @@ namespace taxtest
                 {
                     Console.WriteLine("Furs certifikati so: ");
                     for (int i = 0; i < certificates.Count; i++)
-                        Console.WriteLine(certificates[i].GetName().ToString());
+                        Console.WriteLine(certificates[i].GetName());
                 }
                 else
                     Console.WriteLine("Ni fursovih certifikatov");
@@ -293,7 +293,7 @@ namespace taxtest
                     catch(Exception e)
                     {
                         writeToResponsFile("DavBlag.log", "Napaka pri shranjevanju podatkov v bazo");
-                        Console.WriteLine("Napaka pri shranjevanju podatkov v bazo: " + e.Message.ToString());
+                        Console.WriteLine("Napaka pri shranjevanju podatkov v bazo: " + e.Message);
                         waitForUserKey();
                         return;
                     }
@@ -392,13 +392,13 @@ namespace taxtest
                         }
                         catch (Exception e1)
                         {
-                            Console.WriteLine("Napaka pri branju certifikata datoteke: " + e1.Message.ToString());
+                            Console.WriteLine("Napaka pri branju certifikata datoteke: " + e1.Message);
                             return ERROR;
                         }
                     }
                     else
                     {
-                        Console.WriteLine("Napaka pri iskanju certifikata: " + e.Message.ToString());
+                        Console.WriteLine("Napaka pri iskanju certifikata: " + e.Message);
 
                         Console.WriteLine("----------------------");
                         List<X509Certificate2> certificates = c.GetAllFursCertificates();
@@ -406,7 +406,7 @@ namespace taxtest
                         {
                             Console.WriteLine("Možni certifikati so: ");
                             for (int i = 0; i < certificates.Count; i++)
-                                Console.WriteLine(certificates[i].GetName().ToString());
+                                Console.WriteLine(certificates[i].GetName());
                         }
                         else
                             Console.WriteLine("Ni fursovih certifikatov");
@@ -505,7 +505,7 @@ namespace taxtest
             else
             {
                 lastResponseID = DBF_ERROR;
-                lastErrorDescription = "Napaka pri prijavi poslovnega prstora: " + rv.ErrorMessage.ToString();
+                lastErrorDescription = "Napaka pri prijavi poslovnega prstora: " + rv.ErrorMessage;
 
                 return ERROR;
             }
@@ -550,7 +550,7 @@ namespace taxtest
             }
             catch(Exception e)
             {
-                lastErrorDescription = "Napaka pri nalaganju (cert): " + e.Message.ToString();
+                lastErrorDescription = "Napaka pri nalaganju (cert): " + e.Message;
                 return ERROR;
             }
         }
@@ -637,7 +637,7 @@ namespace taxtest
             catch (Exception e)
             {
                 lastResponseID = DBF_ERROR;
-                lastErrorDescription = "Napaka pri branju xml datoteke:" + e.Message.ToString();
+                lastErrorDescription = "Napaka pri branju xml datoteke:" + e.Message;
                 return ERROR;
             }
 
@@ -975,7 +975,7 @@ namespace taxtest
 
 
 
-                    for (int rowIndex = 0; rowIndex < (long)dbfFile.Header.RecordCount; ++rowIndex)
+                    for (int rowIndex = 0; rowIndex < dbfFile.Header.RecordCount; ++rowIndex)
                     {
                         if (false == dbfFile.Read(rowIndex, oneRecord))
                         {
@@ -1029,7 +1029,7 @@ namespace taxtest
                 catch(Exception e)
                 {
                     lastResponseID = DBF_ERROR;
-                    lastErrorDescription = "Napaka pri branju datoteke za odziv!" + e.Message.ToString();
+                    lastErrorDescription = "Napaka pri branju datoteke za odziv!" + e.Message;
                     return ERROR;
                 }
             }
