@@ -206,7 +206,7 @@ namespace taxtest
 
                 if (lastType != TYPE_CertUpload)
                 {
-                    if (test_prod == 0 && lastType != TYPE_CertUpload)
+                    if (test_prod == NIC)
                     {
                         Console.WriteLine("Vrsta ukaza mora biti Test ali Produkcija, trenutno je NIČ");
                         waitForUserKey();
@@ -426,11 +426,11 @@ namespace taxtest
 
         static void createTaxSettings(ref Settings settings, ref X509Certificate2 certificate, ref TaxService ts)
         {
-            if (test_prod == 1)
+            if (test_prod == TEST)
             {
                 settings = Settings.CreateTestSettings(certificate);
             }
-            else if (test_prod == 2)
+            else if (test_prod == PRODUKCIJA)
             {
                 settings = Settings.CreateProductionSettings(certificate);
             }
@@ -529,7 +529,6 @@ namespace taxtest
                 }
 
                 int success = 0;
-                string descr = "";
                 int itt = 0;
                 foreach (KeyValuePair<string, string> kvp in respData)
                 {
@@ -539,8 +538,7 @@ namespace taxtest
                             success = Convert.ToInt32(kvp.Value);
                             break;
                         case 1:
-                            descr = kvp.Value;
-                            lastErrorDescription = descr;
+                            lastErrorDescription = kvp.Value;
                             break;
                     }
                     itt++;
