@@ -679,22 +679,20 @@ namespace taxtest
 
         public static void saveToDBF(DbfFile dbfFile, DbfRecord dbfRecord, int responseID, int responseCode, string responseDesc, string EOR, string ZOI, string barkoda, string[] qrLines, int numOfLines)
         {
+            dbfRecord[5] = responseID.ToString();
+            dbfRecord[6] = responseCode.ToString();
+            dbfRecord[7] = responseDesc;
+            dbfRecord[8] = EOR;
+            dbfRecord[9] = ZOI;
+            dbfRecord[10] = barkoda;
+            int offset = 12;
+            for (int i = 0; i < numOfLines; i++)
             {
-                dbfRecord[5] = responseID.ToString();
-                dbfRecord[6] = responseCode.ToString();
-                dbfRecord[7] = responseDesc;
-                dbfRecord[8] = EOR;
-                dbfRecord[9] = ZOI;
-                dbfRecord[10] = barkoda;
-                int offset = 12;
-                for (int i = 0; i < numOfLines; i++)
-                {
-                    dbfRecord[offset] = qrLines[i];
-                    offset++;
-                }
-                dbfFile.Update(dbfRecord);
-                dbfFile.Close();
-            } 
+                dbfRecord[offset] = qrLines[i];
+                offset++;
+            }
+            dbfFile.Update(dbfRecord);
+            dbfFile.Close();
         }
 
 
