@@ -505,7 +505,7 @@ namespace taxtest
             else
             {
                 lastResponseID = DBF_ERROR;
-                lastErrorDescription = "Napaka pri prijavi poslovnega prstora: " + rv.ErrorMessage;
+                lastErrorDescription = "Napaka pri prijavi poslovnega prstora: " + rv.ErrorMessage.ToString();
 
                 return ERROR;
             }
